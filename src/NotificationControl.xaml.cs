@@ -1,0 +1,38 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace WpfWebApp
+{
+    public partial class NotificationControl : UserControl
+    {
+        public string Message { get; set; } = "Сообщение уведомления по умолчанию";
+
+        public event Action Confirmed;
+        public event Action Canceled;
+        public NotificationControl()
+        {
+            InitializeComponent();
+            DataContext = this; // Устанавливаем контекст данных для привязки
+        }
+
+        private void CloseButton_Click(object sender, RoutedEventArgs e)
+        {
+            Confirmed?.Invoke();
+
+            Visibility = Visibility.Collapsed;
+        }
+
+        private void CancelButton_Click(object sender, RoutedEventArgs e)
+        {
+            Canceled?.Invoke();
+
+            Visibility = Visibility.Collapsed;
+        }
+
+        private void Button_Click(object sender, RoutedEventArgs e)
+        {
+
+        }
+    }
+}
