@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace WpfWebApp
+{
+    public partial class App : Application
+    {
+    }
+}
