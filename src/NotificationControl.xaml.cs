@@ -6,7 +6,15 @@ namespace WpfWebApp
 {
     public partial class NotificationControl : UserControl
     {
-        public string Message { get; set; } = "Сообщение уведомления по умолчанию";
+        public static readonly DependencyProperty MessageProperty = DependencyProperty.Register(
+            nameof(Message), typeof(string), typeof(NotificationControl),
+            new PropertyMetadata("Сообщение уведомления по умолчанию"));
+
+        public string Message
+        {
+            get => (string)GetValue(MessageProperty);
+            set => SetValue(MessageProperty, value);
+        }
 
         public event Action Confirmed;
         public event Action Canceled;
@@ -28,11 +36,6 @@ namespace WpfWebApp
             Canceled?.Invoke();
 
             Visibility = Visibility.Collapsed;
-        }
-
-        private void Button_Click(object sender, RoutedEventArgs e)
-        {
-
         }
     }
 }
