@@ -24,7 +24,7 @@ namespace WpfWebApp
         /// <summary>
         /// Статическая часть URL для проверки обновлений.
         /// </summary>
-        private readonly string UpdateUrlStaticPart = "https://app.example/update/webapp";
+        private string UpdateUrlStaticPart = "https://app.example/update/webapp";
 
         /// <summary>
         /// Имя файла MSI-установщика обновления.
@@ -65,6 +65,7 @@ namespace WpfWebApp
                 _config = ConfigurationManager.OpenMappedExeConfiguration(
                     configFileMap,
                     ConfigurationUserLevel.None);
+                UpdateUrlStaticPart = _config.AppSettings.Settings["UpdateUrl"]?.Value ?? UpdateUrlStaticPart;
             }
             catch (ConfigurationErrorsException ex)
             {
