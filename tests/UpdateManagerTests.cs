@@ -92,7 +92,6 @@ $@"<configuration>
         public async Task ServerUnreachable_CheckEmpty_DownloadFalse()
         {
             WriteConfig($"http://127.0.0.1:{FreePort()}/update/webapp");
-            AddRelease("1.1.0.0", new byte[] { 3 });
             var manager = new UpdateManager();
 
             Assert.Equal("", await manager.CheckUpdate());
