@@ -89,7 +89,8 @@ namespace WpfWebApp
         {
             try
             {
-                DateTime lastCheck = DateTime.Parse(_config?.AppSettings.Settings["LastUpdateCheck"].Value);
+                string lastUpdateCheck = _config?.AppSettings.Settings["LastUpdateCheck"]?.Value;
+                DateTime lastCheck = lastUpdateCheck == null ? DateTime.MinValue : DateTime.Parse(lastUpdateCheck);
                 var daysSinceLastCheck = (DateTime.Now - lastCheck).TotalDays;
                 if (daysSinceLastCheck<2)
                    return string.Empty; // Возвращаем пустую строку, если прошло менее 2 дней

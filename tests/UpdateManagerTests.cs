@@ -51,12 +51,13 @@ namespace WpfWebApp.Tests
             return port;
         }
 
-        private static void WriteConfig(string updateUrl)
+        private static void WriteConfig(string updateUrl, bool withLastUpdateCheck = true)
         {
+            string lastUpdateCheck = withLastUpdateCheck ? @"<add key=""LastUpdateCheck"" value=""2023-10-15T14:30:00"" />" : "";
             File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "update.config"),
 $@"<configuration>
   <appSettings>
-    <add key=""LastUpdateCheck"" value=""2023-10-15T14:30:00"" />
+    {lastUpdateCheck}
     <add key=""UpdateUrl"" value=""{updateUrl}"" />
   </appSettings>
 </configuration>");
@@ -73,6 +74,10 @@ $@"<configuration>
 
             AddRelease("1.0.1.0", new byte[] { 2 });
             AddRelease("1.1.0.0", new byte[] { 3 });
+            Assert.Equal("1.1.0.0", await new UpdateManager().CheckUpdate());
+
+            // No record of a last check (as when update.config could not be created or loaded): check anyway.
+            WriteConfig(_serverUrl, withLastUpdateCheck: false);
             Assert.Equal("1.1.0.0", await new UpdateManager().CheckUpdate());
         }
 
