@@ -233,6 +233,7 @@ namespace WpfWebApp
             catch (Exception ex)
             {
                 MessageBox.Show($"Ошибка: {ex.Message}");
+                throw;
             }
         }
     }
