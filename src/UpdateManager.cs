@@ -163,12 +163,12 @@ namespace WpfWebApp
                     {
                         await response.Content.CopyToAsync(fs);
 
-                        DateTime currentTimeUtc = DateTime.Now;
+                        DateTime currentTime = DateTime.Now;
                         try
                         {
                             if (_config != null)
                             {
-                                _config.AppSettings.Settings["LastUpdateCheck"].Value = currentTimeUtc.ToString("o");
+                                _config.AppSettings.Settings["LastUpdateCheck"].Value = currentTime.ToString("o");
                                 _config.Save(ConfigurationSaveMode.Modified);
                             }
                         }
