@@ -35,18 +35,18 @@ namespace WpfWebApp
         {
             try
             {
-                // 1. 确定配置文件路径（兼容 .NET Framework 4.6.2+）
+                // 确定配置文件路径（兼容 .NET Framework 4.6.2+）
                 string exeDir = AppDomain.CurrentDomain.BaseDirectory;
                 string configFileName = "update.config";
                 string configFilePath = Path.Combine(exeDir, configFileName);
 
-                // 2. 检查并创建配置文件
+                // 检查并创建配置文件
                 if (!File.Exists(configFilePath))
                 {
                     // 创建MSI更新专用配置文件（在EXE目录）
                     File.Create(configFilePath).Close();
 
-                    // 4. 写入默认配置内容
+                    // 写入默认配置内容
                     string defaultConfigContent = @"<configuration>
           <appSettings>
                 <add key=""LastUpdateCheck"" value=""2023-10-15T14:30:00"" />
@@ -56,7 +56,7 @@ namespace WpfWebApp
                     File.WriteAllText(configFilePath, defaultConfigContent);
                 }
 
-                // 5. 打开映射配置（.NET Framework 4.6.2+ 兼容）
+                // 打开映射配置（.NET Framework 4.6.2+ 兼容）
                 var configFileMap = new ExeConfigurationFileMap
                 {
                     ExeConfigFilename = configFilePath
